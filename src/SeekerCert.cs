@@ -36,7 +36,7 @@ public class SeekerCert
                     X509Certificate2Enumerator x509Certificate2Enumerator = certs.GetEnumerator();
                     x509Certificate2Enumerator.MoveNext();
                     certSelected = x509Certificate2Enumerator.Current;
-                    if (RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
+                    if (!RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                     {
                         if (certSelected.HasPrivateKey)
                         {
@@ -89,7 +89,7 @@ public class SeekerCert
             if (CertificateFound)
             {
                 certSelected = new X509Certificate2(collection[certFound].Handle);
-                if (RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
+                if (!RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                 {
                     if (certSelected.HasPrivateKey)
                     {
@@ -123,7 +123,7 @@ public class SeekerCert
                     X509Certificate2Enumerator x509Certificate2Enumerator = fcollection.GetEnumerator();
                     x509Certificate2Enumerator.MoveNext();
                     certSelected = x509Certificate2Enumerator.Current;
-                    if (RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
+                    if (!RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                     {
                         if (certSelected.HasPrivateKey)
                         {
@@ -176,7 +176,7 @@ public class SeekerCert
             if (CertificateFound)
             {
                 certSelected = new X509Certificate2(collection[kFound].Handle);
-                if (RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
+                if (!RevokeAnalize(new X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                 {
                     if (certSelected.HasPrivateKey)
                     {

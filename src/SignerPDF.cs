@@ -57,7 +57,7 @@ public class SignerPDF
         try
         {
             signatureAppearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.HELVETICA, 9, iTextSharp.text.Font.NORMAL);
-            string fieldCN = iTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(CertOut[0]).GetField("CN");
+            string fieldCN = iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(CertOut[0]).GetField("CN");
             string sLeyenda = Leyenda + "\nFirmado por: " + fieldCN.ToUpper() + "\nEn fecha y Hora: "
             + DateTime.Now.Day.ToString().PadLeft(2, '0') + "/" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "/" + DateTime.Now.Year.ToString() + " "
             + DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0')
@@ -67,9 +67,9 @@ public class SignerPDF
             signatureAppearance.Acro6Layers = true;
             signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
             #region pdfsign
-            PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+            PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
             dic.Date = new PdfDate(signatureAppearance.SignDate);
-            dic.Name = iTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(CertOut[0]).GetField("CN");
+            dic.Name = iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(CertOut[0]).GetField("CN");
             if (signatureAppearance.Reason != null)
             {
                 dic.Reason = signatureAppearance.Reason;
@@ -80,8 +80,8 @@ public class SignerPDF
             }
             signatureAppearance.CryptoDictionary = dic;
             int contentEstimated = 4000;
-            Hashtable exc = new Hashtable();
-            exc.Add(PdfName.CONTENTS, contentEstimated * 2 + 2);
+            System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
+            exc.Add(PdfName.Contents, contentEstimated * 2 + 2);
             signatureAppearance.PreClose(exc);
             System.Security.Cryptography.HashAlgorithm sha = new System.Security.Cryptography.SHA1CryptoServiceProvider();
             System.IO.Stream s = signatureAppearance.RangeStream;
@@ -96,7 +96,7 @@ public class SignerPDF
             byte[] outc = new byte[contentEstimated];
             PdfDictionary dic2 = new PdfDictionary();
             Array.Copy(pk, 0, outc, 0, pk.Length);
-            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
             signatureAppearance.Close(dic2);
             #endregion
         }

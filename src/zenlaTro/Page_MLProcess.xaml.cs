@@ -17,7 +17,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using igTextSharp = iTextSharp.text;
 using igPDF  = iTextSharp.text.pdf;
-using igExcep= iTextSharp.text.ExceptionConverter;
 
 namespace zenlaTro
 {
@@ -924,10 +923,9 @@ namespace zenlaTro
                     FileInfo[] xx = files.OrderBy(x => x.Name).ToArray();
                     foreach (FileInfo fileSource in xx)
                     {
-                        // Because && binds tighter than |, this reads as ".PDF" OR (".pdf" AND the
-                        // path contains "ZZ"). Every upper-case .PDF is therefore stamped, and
+                        // Only PDFs (.PDF or .pdf) whose path contains "ZZ" are stamped, and
                         // okCopy reflects only the last stamped file.
-                        if (fileSource.Extension == ".PDF" | fileSource.Extension == ".pdf" && fileSource.FullName.Contains("ZZ"))
+                        if ((fileSource.Extension == ".PDF" | fileSource.Extension == ".pdf") && fileSource.FullName.Contains("ZZ"))
                         {
                             okCopy = PutDoctorName(dire, fileSource.FullName);
                         }
@@ -1040,19 +1038,19 @@ namespace zenlaTro
                     igPDF.PdfImportedPage importedPage = pdfWriter.GetImportedPage(pdfReader, i);
                     igPDF.PdfContentByte cb = pdfWriter.DirectContent;
 
+                    cb.AddTemplate(importedPage, 0, 0);
+
                     cb.BeginText();
                     cb.SetFontAndSize(helvetica, 11);
-                    cb.SetColorFill(igTextSharp.Color.BLACK);
-                    // Text is drawn before AddTemplate, so the imported page content is painted
-                    // over the stamp wherever the two overlap.
+                    cb.SetColorFill(igTextSharp.BaseColor.Black);
+                    // Text is drawn after AddTemplate, so the stamp stays on top of the imported
+                    // page content.
                     if (i == pdfReader.NumberOfPages)
                     {
                         cb.ShowTextAligned(igPDF.PdfContentByte.ALIGN_LEFT, DoctorName, 370, 110, 0);
                         cb.ShowTextAligned(igPDF.PdfContentByte.ALIGN_LEFT, "Matrícula: " + Matricula, 370, 100, 0);
                     }
                     cb.EndText();
-
-                    cb.AddTemplate(importedPage, 0, 0);
 
                 }
 
