@@ -2,8 +2,8 @@
 // namespace System.Data.SqlClient with only the members that cmDB_app calls, running the program's
 // SQL on a SQLite file through Microsoft.Data.Sqlite (connection string "Data Source=<file>").
 // What SQLite lacks of the SQL that the program sends, it supplies: "[alias] = expression" select
-// items become "expression AS [alias]"; sys.columns and sys.extended_properties are built at each
-// open from the database's own tables (SQLite keeps no column descriptions, so
+// items become "expression AS [alias]"; sys.objects, sys.columns and sys.extended_properties are
+// built at each open from the database's own tables (SQLite keeps no column descriptions, so
 // sys.extended_properties stays empty); OBJECT_NAME and OBJECTPROPERTY answer from that catalog.
 // The program itself keeps the framework's SqlClient.
 using System.Collections.Generic;
@@ -34,7 +34,12 @@ namespace System.Data.SqlClient
             CreateFunction("OBJECT_NAME", (long id) => objects.TryGetValue(id, out string name) ? name : null);
             CreateFunction("OBJECTPROPERTY", (long id, string property) => objects.ContainsKey(id) && property == "IsMsShipped" ? 0 : (int?)null);
             CreateFunction("TYPE_ID", (string declared) => TypeIds.TryGetValue(declared.Split('(')[0].Trim(), out int id) ? id : (int?)null);
-            using (SqliteCommand tables = new SqliteCommand("SELECT rowid, name FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'", this))
+            new SqliteCommand("ATTACH DATABASE ':memory:' AS sys;"
+                + "CREATE TABLE sys.objects AS SELECT rowid AS object_id, name FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%';"
+                + "CREATE TABLE sys.columns (object_id INTEGER, name TEXT, column_id INTEGER, system_type_id INTEGER);"
+                + "CREATE TABLE sys.extended_properties (major_id INTEGER, minor_id INTEGER, name TEXT, value TEXT);"
+                + "INSERT INTO sys.columns SELECT o.object_id, p.name, p.cid + 1, TYPE_ID(p.type) FROM sys.objects o JOIN pragma_table_info(o.name, 'main') p", this).ExecuteNonQuery();
+            using (SqliteCommand tables = new SqliteCommand("SELECT object_id, name FROM sys.objects", this))
             using (SqliteDataReader reader = tables.ExecuteReader())
             {
                 while (reader.Read())
@@ -42,11 +47,6 @@ namespace System.Data.SqlClient
                     objects[reader.GetInt64(0)] = reader.GetString(1);
                 }
             }
-            new SqliteCommand("ATTACH DATABASE ':memory:' AS sys;"
-                + "CREATE TABLE sys.columns (object_id INTEGER, name TEXT, column_id INTEGER, system_type_id INTEGER);"
-                + "CREATE TABLE sys.extended_properties (major_id INTEGER, minor_id INTEGER, name TEXT, value TEXT);"
-                + "INSERT INTO sys.columns SELECT m.rowid, p.name, p.cid + 1, TYPE_ID(p.type) FROM main.sqlite_master m JOIN pragma_table_info(m.name, 'main') p"
-                + " WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%'", this).ExecuteNonQuery();
         }
 
         // Rewrites the "[alias] = expression" items of a SELECT list as "expression AS [alias]".
