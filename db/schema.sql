@@ -31,7 +31,7 @@ CREATE TABLE cynovo_TrustAudit (
 -- 1000/1: the PDF process type ('' merges each exam folder into one PDF, 'MED' signs each PDF).
 -- 1001/1: the doctor, found by Nombre = the login name; Texto is "name&licence".
 -- 801/0 to 3: the notice mail: 0 the SMTP user, 1 its password, 2 the server (port in Numerico),
--- 3 the sender's address.
+-- which must offer STARTTLS, 3 the sender's address.
 INSERT INTO secParam (idParam, idOrden, Nombre, Texto, Numerico) VALUES
     (1000, 1, 'Tipo de proceso PDF', '', NULL),
     (1001, 1, 'dgomez', 'Dr. Daniel Gomez&12345', NULL),

@@ -153,6 +153,7 @@ public class SeekerCert
             x509Store.Open(OpenFlags.ReadOnly);
             collection = x509Store.Certificates;
             X509Certificate2Collection fcollection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            collection = fcollection;
             Data_Table = new string[collection.Count, 1];
             X509Certificate2Enumerator x509Certificate2Enumerator = collection.GetEnumerator();
             while (x509Certificate2Enumerator.MoveNext())
@@ -214,6 +215,7 @@ public class SeekerCert
         }
         catch (Exception)
         {
+            bRevoke = true;
         }
         return bRevoke;
     }

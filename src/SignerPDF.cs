@@ -23,8 +23,10 @@ public class SignerPDF
         {
             pdfStamper = PdfStamper.CreateSignature(lector, new System.IO.FileStream(Target, System.IO.FileMode.Create), '\0');
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            wStatus = ex.Message;
+            return wStatus;
         }
         PdfSignatureAppearance signatureAppearance = pdfStamper.SignatureAppearance;
         if (PageSign == 0)
@@ -63,6 +65,8 @@ public class SignerPDF
             + DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0')
             + "\nRazón: " + (Reason).ToUpper() + "\nLugar: " + (Location).ToUpper();
             signatureAppearance.Layer2Text = sLeyenda;
+            signatureAppearance.Reason = Reason;
+            signatureAppearance.Location = Location;
             signatureAppearance.SetCrypto(null, CertOut, null, null);
             signatureAppearance.Acro6Layers = true;
             signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;

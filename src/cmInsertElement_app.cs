@@ -32,6 +32,7 @@ public class cmInsertElement_app
         }
         catch (Exception)
         {
+            throw;
         }
     }
 }

@@ -40,7 +40,7 @@ public class cmSendMail
         smtp.Port = mailPort;
         smtp.UseDefaultCredentials = false;
         smtp.Credentials = new NetworkCredential(mailAuthentication, mailPassword);
-        smtp.EnableSsl = false;
+        smtp.EnableSsl = true;
         smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
         try
         {

@@ -258,8 +258,9 @@ namespace zenlaTro
 
         }
         /// <summary>
-        /// This runs on the worker thread and reports failure only through GeneralError and
-        /// ErrorFromWorker, which worker_RunWorkerCompleted reads. e.Result is never set, so the
+        /// This runs on the worker thread and reports the failures it finds through GeneralError
+        /// and ErrorFromWorker, which worker_RunWorkerCompleted reads together with any exception
+        /// thrown here (e.Error). e.Result is never set, so the
         /// success text gets nothing appended.
         /// </summary>
         public void worker_DoWork(object sender, DoWorkEventArgs e)
@@ -464,16 +465,17 @@ namespace zenlaTro
             return Regex.Replace(value, @"([\^&|<>()])", "^$1");
         }
         /// <summary>
-        /// This runs on the UI thread. On error it clears the ToSign and Signed working folders but
-        /// leaves the input folders, so a retry can start again from them.
+        /// This runs on the UI thread. On error, reported or thrown by the worker, it clears the
+        /// ToSign and Signed working folders but leaves the input folders, so a retry can start
+        /// again from them.
         /// </summary>
         public void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (GeneralError)
+            if (GeneralError | e.Error != null)
             {
                 lbMsg.Foreground = Brushes.Red;
                 lbMsg.Visibility = Visibility.Visible;
-                lbMsg.Content = ErrorFromWorker;
+                lbMsg.Content = ErrorFromWorker + e.Error?.Message;
                 lbProcessMessage.Content = "";
 
                 buCancel.Visibility = Visibility.Visible;
@@ -671,14 +673,22 @@ namespace zenlaTro
                         MessageBox.Show("ERROR F22 B. " + ex.Message);
                     }
                 // This runs even when the zip or FTP step failed. If Digit.zip was never created,
-                // CopyTo throws outside any try.
+                // CopyTo fails and the error is shown.
                 FileInfo fileDigit = new FileInfo(acpLocalShareFolder + SignedFolder + "Digit.zip");
 
                 // Unlike the backup-folder name, the hour and minute are padded here. For example,
                 // 3 Feb 2020 09:05 gives 20200203_0905.ZIP. A second run in the same minute
-                // throws, because CopyTo is called without overwrite.
+                // keeps the first ZIP and shows the error, because CopyTo is called without
+                // overwrite.
                 string Ahora = System.DateTime.Now.Year + "" + System.DateTime.Now.Month.ToString().PadLeft(2, '0') + System.DateTime.Now.Day.ToString().PadLeft(2, '0') + "_" + System.DateTime.Now.Hour.ToString().PadLeft(2, '0') + System.DateTime.Now.Minute.ToString().PadLeft(2, '0') + ".ZIP";
-                fileDigit.CopyTo(acpLocalShareFolder + BackupFolder + Ahora);
+                try
+                {
+                    fileDigit.CopyTo(acpLocalShareFolder + BackupFolder + Ahora);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("ERROR Backup ZIP. " + ex.Message);
+                }
 
                 #region "REGISTRO AUDIT"
                 // The audit timestamp has no padding on hour or minute. For example, 09:05 becomes
@@ -710,7 +720,14 @@ namespace zenlaTro
                 }
                 set_8_Document[7] = "Proceso Medicina Laboral";
                 cmInsertElement_app cmd = new cmInsertElement_app();
-                cmd.Insert_Element(acpConnStr, set_8_Document, "cynovo_TrustAudit", 8);
+                try
+                {
+                    cmd.Insert_Element(acpConnStr, set_8_Document, "cynovo_TrustAudit", 8);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("ERROR Audit. " + ex.Message);
+                }
                 #endregion
 
                 DirectoryInfo dirInfo = new DirectoryInfo(acpLocalShareFolder);
@@ -844,6 +861,8 @@ namespace zenlaTro
             catch (Exception ex)
             {
                 MessageBox.Show("ERROR CollectPDF. " + ex.Message);
+                okFirst = false;
+                ErrorFromCollect = "ERROR CollectPDF. " + ex.Message;
             }
             return okFirst;
         }
@@ -924,10 +943,10 @@ namespace zenlaTro
                     foreach (FileInfo fileSource in xx)
                     {
                         // Only PDFs (.PDF or .pdf) whose path contains "ZZ" are stamped, and
-                        // okCopy reflects only the last stamped file.
+                        // okCopy is false if any stamped file failed.
                         if ((fileSource.Extension == ".PDF" | fileSource.Extension == ".pdf") && fileSource.FullName.Contains("ZZ"))
                         {
-                            okCopy = PutDoctorName(dire, fileSource.FullName);
+                            okCopy &= PutDoctorName(dire, fileSource.FullName);
                         }
                     }
                     if (okCopy)
@@ -999,6 +1018,8 @@ namespace zenlaTro
                             catch (Exception exDic)
                             {
                                 MessageBox.Show("ERROR generando el PDF. " + exDic.Message);
+                                okWatch = false;
+                                ErrorFromCollect = "ERROR generando el PDF. " + exDic.Message;
                             }
                             #endregion
                         }
@@ -1010,6 +1031,8 @@ namespace zenlaTro
                 catch (Exception ex)
                 {
                     MessageBox.Show("ERROR General WatchDir. " + ex.Message);
+                    okWatch = false;
+                    ErrorFromCollect = "ERROR General WatchDir. " + ex.Message;
                 }
             }
             return okWatch;

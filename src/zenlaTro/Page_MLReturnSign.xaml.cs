@@ -165,9 +165,13 @@ namespace zenlaTro
 
             FileInfo fOpen = new FileInfo(filePathTextBox.Text);
             string localIncomingZIP = acpLocalShareFolder + BackupFolder + "Digit.zip";
-            // The chosen file is always copied to the fixed name Digit.zip, overwriting any
-            // earlier copy. That copy is the only file sent, whatever name the user picked.
-            fOpen.CopyTo(localIncomingZIP, true);
+            // The chosen file is copied to the fixed name Digit.zip, overwriting any earlier copy,
+            // unless it is that Digit.zip itself. That copy is the only file sent, whatever name
+            // the user picked.
+            if (!string.Equals(fOpen.FullName, Path.GetFullPath(localIncomingZIP), StringComparison.OrdinalIgnoreCase))
+            {
+                fOpen.CopyTo(localIncomingZIP, true);
+            }
 
             //Elimina el log
             try
@@ -246,8 +250,8 @@ namespace zenlaTro
                     string qTitle = "MEDICINA LABORAL. REPROCESO";
                     string qProtect = "L";
                     string qPermission = "PU";
-                    System.Diagnostics.Process.Start(acpSiteURL + "Gestion/CynovoF22ML.aspx?qsu=" + lbLoginName.Content.ToString()
-                        + "&qTitle=" + qTitle + "&qProtect=" + qProtect + "&qPermission=" + qPermission + "&qProcessPdfType=" + ProcessPdfType);
+                    System.Diagnostics.Process.Start(acpSiteURL + "Gestion/CynovoF22ML.aspx?qsu=" + Uri.EscapeDataString(lbLoginName.Content.ToString())
+                        + "&qTitle=" + Uri.EscapeDataString(qTitle) + "&qProtect=" + qProtect + "&qPermission=" + qPermission + "&qProcessPdfType=" + ProcessPdfType);
                 }
                 catch (Exception Err)
                 {

@@ -45,7 +45,7 @@ public class DatabaseTests : IDisposable
     }
 
     [Fact]
-    public void InsertElement_WritesTheAuditRowOfASigningRun()
+    public void InsertElement_WritesTheAuditRowOfASigningRun_AndThrowsWhenTheInsertFails()
     {
         object[] audit = { "20261214 9:5", "SIGN_DSC", "A", "dgomez", "CN=AC Raiz Medica, O=Cert", "20311214", "CN=AC Raiz Medica, O=Certificadora Medica SA, C=AR", "Proceso Medicina Laboral" };
 
@@ -53,5 +53,8 @@ public class DatabaseTests : IDisposable
 
         DataSet ds = new cmDB_app().dba_DataSet_Param(connStr, "SELECT * FROM cynovo_TrustAudit", 0, new string[0], new object[0]);
         Assert.Equal(audit, ds.Tables[0].Rows[0].ItemArray);
+
+        audit[1] = null;
+        Assert.ThrowsAny<Exception>(() => new cmInsertElement_app().Insert_Element(connStr, audit, "cynovo_TrustAudit", 8));
     }
 }

@@ -44,7 +44,7 @@ public class SeekerCertTests : IDisposable
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
         request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
-        ca = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(60));
+        ca = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-3), DateTimeOffset.Now.AddDays(60));
         crl = Crl();
     }
 
@@ -78,23 +78,25 @@ public class SeekerCertTests : IDisposable
     }
 
     // A user's certificate with its private key, issued by the CA, with the CA's CRL as
-    // distribution point, put in CurrentUser\My.
-    private X509Certificate2 UserCertificate(string serialNumber)
+    // distribution point, valid until daysLeft from now, put in CurrentUser\My.
+    private X509Certificate2 UserCertificate(string serialNumber, int daysLeft = 30)
     {
         using RSA rsa = RSA.Create(2048);
         CertificateRequest request = new CertificateRequest("CN=Daniel Gomez, SERIALNUMBER=" + serialNumber, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { crlUrl }));
         request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(ca, true, false));
-        using X509Certificate2 issued = request.Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30), RandomNumberGenerator.GetBytes(8));
+        using X509Certificate2 issued = request.Create(ca, DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddDays(daysLeft), RandomNumberGenerator.GetBytes(8));
         X509Certificate2 cert = issued.CopyWithPrivateKey(rsa);
         Add(StoreName.My, cert);
         return cert;
     }
 
     [Fact]
-    public void SeekBySerialNumber_FindsTheUsersCertificate_AndAnswersForAnUnknownNumber()
+    public void SeekBySerialNumber_FindsTheUsersValidCertificate_AndNoExpiredOne()
     {
+        Add(StoreName.Root, ca);
         X509Certificate2 cert = UserCertificate("DNI" + id);
+        UserCertificate("EXP" + id, -1);
         SeekerCert seeker = new SeekerCert();
 
         seeker.Seek_Certificate("DNI" + id, "", "User", false, out _, out _);
@@ -102,7 +104,7 @@ public class SeekerCertTests : IDisposable
         Assert.True(seeker.CertificateFound);
         Assert.Equal(cert.Thumbprint, seeker.certSelected.Thumbprint);
 
-        seeker.Seek_Certificate("DNI-" + id, "", "User", false, out X509Certificate2 none, out string status);
+        seeker.Seek_Certificate("EXP" + id, "", "User", false, out X509Certificate2 none, out string status);
 
         Assert.False(seeker.CertificateFound);
         Assert.Null(none);
@@ -124,8 +126,9 @@ public class SeekerCertTests : IDisposable
     }
 
     [Fact]
-    public void SeekWithRevocationCheck_RefusesOnlyARevokedCertificate()
+    public void SeekWithRevocationCheck_RefusesARevokedCertificate_OrOneWhoseCrlCannotBeRead()
     {
+        Add(StoreName.Root, ca);
         X509Certificate2 cert = UserCertificate("DNI" + id);
         SeekerCert seeker = new SeekerCert();
 
@@ -139,5 +142,10 @@ public class SeekerCertTests : IDisposable
         seeker.Seek_Certificate("DNI" + id, "", "User", true, out _, out status);
 
         Assert.NotEqual("Certificado revocado", status);
+
+        crl = new byte[0];
+        seeker.Seek_Certificate("DNI" + id, "", "User", true, out _, out status);
+
+        Assert.Equal("Certificado revocado", status);
     }
 }

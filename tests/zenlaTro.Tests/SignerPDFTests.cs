@@ -68,11 +68,15 @@ public class SignerPDFTests : IDisposable
     }
 
     [Fact]
-    public void SignHashed_WithoutPrivateKey_ReturnsTheErrorAsStatus()
+    public void SignHashed_WithoutPrivateKeyOrWritableTarget_ReturnsTheErrorAsStatus()
     {
         X509Certificate2 publicOnly = X509CertificateLoader.LoadCertificate(RsaCertificate().RawData);
 
         string status = new SignerPDF().SignHashed(TwoPagePdf(), Path.Combine(dir, "firmado.pdf"), publicOnly, "Proforma", "Consultorio", "A4BR", "", "S/TSA", 0);
+
+        Assert.NotEqual("OK", status);
+
+        status = new SignerPDF().SignHashed(TwoPagePdf(), Path.Combine(dir, "no-existe", "firmado.pdf"), RsaCertificate(), "Proforma", "Consultorio", "A4BR", "", "S/TSA", 0);
 
         Assert.NotEqual("OK", status);
     }
