@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -22,10 +21,7 @@ public class SeekerCertTests : IDisposable
 
     public SeekerCertTests()
     {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = cmSendMailTests.FreePort();
         crlUrl = "http://127.0.0.1:" + port + "/" + id + ".crl";
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();

@@ -32,7 +32,8 @@ public class cmSendMailTests
         }
     }
 
-    private static int FreePort()
+    // A port on 127.0.0.1 that nothing listens on now.
+    internal static int FreePort()
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
