@@ -1246,25 +1246,25 @@ namespace zenlaTro
 
                         cmSendMail SM = new cmSendMail();
                         string Emails = compMail.ToString().Trim();
-                        string SMTP, myMail, pswMail, MailName;
-                        SMTP = ""; myMail = ""; pswMail = ""; MailName = "";
+                        string SmtpUser, SmtpPassword, SmtpServer, FromAddress;
+                        SmtpUser = ""; SmtpPassword = ""; SmtpServer = ""; FromAddress = "";
                         int PORT = 0;
 
-                        SMTP = SM.SelectNumericoDeParam(801, 0).Rows[0]["Texto"].ToString();
-                        myMail = SM.SelectNumericoDeParam(801, 1).Rows[0]["Texto"].ToString();
+                        SmtpUser = SM.SelectNumericoDeParam(801, 0).Rows[0]["Texto"].ToString();
+                        SmtpPassword = SM.SelectNumericoDeParam(801, 1).Rows[0]["Texto"].ToString();
                         DataTable dtemail = SM.SelectNumericoDeParam(801, 2);
-                        pswMail = dtemail.Rows[0]["Texto"].ToString();
+                        SmtpServer = dtemail.Rows[0]["Texto"].ToString();
                         PORT = System.Convert.ToInt32(System.Convert.ToDecimal(dtemail.Rows[0]["Numerico"].ToString()));
-                        MailName = SM.SelectNumericoDeParam(801, 3).Rows[0]["Texto"].ToString();
+                        FromAddress = SM.SelectNumericoDeParam(801, 3).Rows[0]["Texto"].ToString();
 
-                        string subject = "CynoVo ML. Medicina Laboral";
+                        string FromName = "CynoVo ML. Medicina Laboral";
                         string MessageSubject = "Aviso de envío de proformas firmadas";
                         string MessageBody = "<img src = 'https://www.medlab-portal.example/images/MedicinaLaboral.png' height = '56' width = '135' />" + "<br /><br /><span style='font-family: Verdana; font-size:18px;'>CynoVo ML. Medicina Laboral </span>" + "<br /><br /><span style='font-family: Verdana; font-size:14px;'>" + msg + "</span>";
 
                         string Status = "";
                         try
                         {
-                            Status = SM.Send(Emails, MailName, subject, MessageSubject, MessageBody, SMTP, myMail, pswMail, PORT);
+                            Status = SM.Send(Emails, FromAddress, FromName, MessageSubject, MessageBody, SmtpUser, SmtpPassword, SmtpServer, PORT);
                         }
                         catch (Exception ex)
                         {
