@@ -368,16 +368,16 @@ namespace zenlaTro
 
             // The search is recursive, so nested folders are backed up too, but each nested folder
             // is flattened into its own top-level backup folder named after its leaf name.
-            string[] bas = System.IO.Directory.GetDirectories(acpLocalShareFolder, "*", System.IO.SearchOption.AllDirectories);
+            string[] inputDirs = System.IO.Directory.GetDirectories(acpLocalShareFolder, "*", System.IO.SearchOption.AllDirectories);
             int cont = 0;
-            foreach (string bar in bas)
+            foreach (string inputDir in inputDirs)
             {
-                if (!bar.Contains("Examenes"))
+                if (!inputDir.Contains("Examenes"))
                 {
                     cont++;
                         try
                         {
-                        DirectoryInfo baDir = new DirectoryInfo(bar);
+                        DirectoryInfo baDir = new DirectoryInfo(inputDir);
                         string folderName = baDir.Name; // (minus the parent route)
                         FileInfo[] files = baDir.GetFiles("*.*");
                         string[] strFile = new string[files.Length];
@@ -411,9 +411,9 @@ namespace zenlaTro
                             BackupSubDir.Create();
                         }
 
-                        foreach (string strtest in strFile1)
+                        foreach (string filePath in strFile1)
                         {
-                            FileInfo filecopy = new FileInfo(strtest);
+                            FileInfo filecopy = new FileInfo(filePath);
                             filecopy.CopyTo(acpDataLocalHelper + "\\BackupPrevio\\" + Ahora + "\\" + filecopy.Name, true);
                             
                         }
@@ -698,8 +698,8 @@ namespace zenlaTro
                 // "2025". NewDate is that year plus MMDD, for example 20250203, and serves as an
                 // expiry five years ahead.
                 string Ano5 = System.DateTime.Now.Year + 5 + "";
-                string Estad = System.DateTime.Now.Month.ToString().PadLeft(2, '0') + "" + System.DateTime.Now.Day.ToString().PadLeft(2, '0');
-                string NewDate = Ano5 + Estad;
+                string MesDia = System.DateTime.Now.Month.ToString().PadLeft(2, '0') + "" + System.DateTime.Now.Day.ToString().PadLeft(2, '0');
+                string NewDate = Ano5 + MesDia;
                 set_8_Document = new object[8];
                 set_8_Document[0] = Ahora2;
                 set_8_Document[1] = "SIGN_DSC";
@@ -837,14 +837,14 @@ namespace zenlaTro
             {
                 DirectoryInfo dirInfo = new DirectoryInfo(acpLocalShareFolder);
                 DirectoryInfo[] files = dirInfo.GetDirectories("*.*");
-                // totUtils is never zero inside the loop, since the loop body only runs when a
+                // totFolders is never zero inside the loop, since the loop body only runs when a
                 // folder exists.
-                int totUtils = files.Length;
+                int totFolders = files.Length;
                 int indexActual = 0;
                 foreach (DirectoryInfo file in files)
                 {
                     indexActual++;
-                    porc = indexActual * 100 / totUtils;
+                    porc = indexActual * 100 / totFolders;
                     worker.ReportProgress(porc, "Compaginando los documentos PDF");
 
                     string name = file.FullName;
@@ -882,8 +882,8 @@ namespace zenlaTro
                 // In MED mode each PDF keeps its own name in ToSign. Each TXT goes to Signed under
                 // its own name, because SignNow later opens it by replacing the PDF's extension
                 // with ".TXT".
-                FileInfo[] xx = Files.OrderBy(x => x.Name).ToArray();
-                foreach (FileInfo fileSource in xx)
+                FileInfo[] sortedFiles = Files.OrderBy(x => x.Name).ToArray();
+                foreach (FileInfo fileSource in sortedFiles)
                 {
                     if (fileSource.Extension == ".PDF" | fileSource.Extension == ".pdf")
                     {
@@ -939,8 +939,8 @@ namespace zenlaTro
                     bool okCopy = true;
                     DirectoryInfo dirInformation = new DirectoryInfo(dire);
                     FileInfo[] files = dirInformation.GetFiles("*.*");
-                    FileInfo[] xx = files.OrderBy(x => x.Name).ToArray();
-                    foreach (FileInfo fileSource in xx)
+                    FileInfo[] sortedFiles = files.OrderBy(x => x.Name).ToArray();
+                    foreach (FileInfo fileSource in sortedFiles)
                     {
                         // Only PDFs (.PDF or .pdf) whose path contains "ZZ" are stamped, and
                         // okCopy is false if any stamped file failed.
@@ -1197,9 +1197,9 @@ namespace zenlaTro
                 // iterations, so a file whose TXT failed is counted under the previous file's
                 // company.
                 bool okComp = false;
-                foreach (DataRow romp in dtComp.Rows)
+                foreach (DataRow rowComp in dtComp.Rows)
                 {
-                    if (romp["CompCode"].ToString() == compCode.ToString())
+                    if (rowComp["CompCode"].ToString() == compCode.ToString())
                     {
                         okComp = true;
                     }

@@ -151,11 +151,11 @@ namespace zenlaTro
             try
             {
                 dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-                DataTable WerPDF = new DataTable();
-                WerPDF = dsDB.Tables[0];
-                if (WerPDF.Rows.Count > 0)
+                DataTable dtPdfType = new DataTable();
+                dtPdfType = dsDB.Tables[0];
+                if (dtPdfType.Rows.Count > 0)
                 {
-                    ProcessPdfType = WerPDF.Rows[0]["Texto"].ToString();
+                    ProcessPdfType = dtPdfType.Rows[0]["Texto"].ToString();
                 }
             }
             catch (Exception)
