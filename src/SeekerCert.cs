@@ -64,8 +64,7 @@ public class SeekerCert
         if (pUser != "" & pIssuerName != "")
         {
             x509Store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection certs = x509Store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
-            collection = certs;
+            collection = x509Store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
             Data_Table = new string[collection.Count, 1];
             X509Certificate2Enumerator x509Certificate2Enumerator = collection.GetEnumerator();
             while (x509Certificate2Enumerator.MoveNext())
@@ -112,8 +111,7 @@ public class SeekerCert
         if (pUser == "" & pIssuerName == "")
         {
             x509Store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection certs = x509Store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-            collection = certs;
+            collection = x509Store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
             X509Certificate2Collection fcollection = X509Certificate2UI.SelectFromCollection(collection, "Seleccionar el Certificado para Firmar",
             "Pulse en Propiedades para ver el Titular", X509SelectionFlag.SingleSelection);
             if (fcollection.Count > 0)
@@ -151,9 +149,7 @@ public class SeekerCert
         if (pUser != "" & pIssuerName == "")
         {
             x509Store.Open(OpenFlags.ReadOnly);
-            collection = x509Store.Certificates;
-            X509Certificate2Collection fcollection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-            collection = fcollection;
+            collection = x509Store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
             Data_Table = new string[collection.Count, 1];
             X509Certificate2Enumerator x509Certificate2Enumerator = collection.GetEnumerator();
             while (x509Certificate2Enumerator.MoveNext())

@@ -63,7 +63,7 @@ public class SignerPDF
             string sLeyenda = Leyenda + "\nFirmado por: " + fieldCN.ToUpper() + "\nEn fecha y Hora: "
             + DateTime.Now.Day.ToString().PadLeft(2, '0') + "/" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "/" + DateTime.Now.Year.ToString() + " "
             + DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0')
-            + "\nRazón: " + (Reason).ToUpper() + "\nLugar: " + (Location).ToUpper();
+            + "\nRazón: " + Reason.ToUpper() + "\nLugar: " + Location.ToUpper();
             signatureAppearance.Layer2Text = sLeyenda;
             signatureAppearance.Reason = Reason;
             signatureAppearance.Location = Location;

@@ -146,8 +146,6 @@ namespace zenlaTro
             }
             foreach (DirectoryInfo file in files)
             {
-                string name = file.FullName;
-
                 // Inside exam folders only PDF and TXT files survive. Extension matching is
                 // case-sensitive, so only the exact forms ".pdf", ".PDF", ".txt" and ".TXT" are
                 // kept, and a mixed-case ".Pdf" is deleted.
@@ -178,15 +176,13 @@ namespace zenlaTro
             cmd = new cmDB_app();
             Cant_Param = 1; Str_Param[0] = "@Nombre"; Obj_Param[0] = lbLoginName.Content.ToString();
             dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-            System.Data.DataTable dt = new System.Data.DataTable();
-            dt = dsDB.Tables[0];
+            System.Data.DataTable dt = dsDB.Tables[0];
             string DocMat = "";
             if (dt.Rows.Count > 0)
             {
                 DocMat = dt.Rows[0]["Texto"].ToString();
-                string[] DocMatArray = new string[2];
                 char[] splitChars = { '&' };
-                DocMatArray = DocMat.Split(splitChars);
+                string[] DocMatArray = DocMat.Split(splitChars);
                 tbMedico.Text    = DocMatArray[0];
                 tbMatricula.Text = DocMatArray[1];
             }
@@ -199,7 +195,6 @@ namespace zenlaTro
             try
             {
                 dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-                dt = new System.Data.DataTable();
                 dt = dsDB.Tables[0];
                 if (dt.Rows.Count > 0)
                 {
@@ -486,8 +481,6 @@ namespace zenlaTro
                 DirectoryInfo[] filesDel = dirInfoDel.GetDirectories("*.*");
                 foreach (DirectoryInfo file in filesDel)
                 {
-                    string name = file.FullName;
-
                     // Only the two working folders are emptied here. Examenes_Backup and the exam
                     // input folders are kept.
                     if (file.Name + "\\" == ToSignFolder | file.Name + "\\" == SignedFolder)
@@ -734,7 +727,6 @@ namespace zenlaTro
                 DirectoryInfo[] files = dirInfo.GetDirectories("*.*");
                 foreach (DirectoryInfo file in files)
                 {
-                    string name = file.FullName;
                     // After a successful run every exam input folder is deleted. Folders whose
                     // names contain "ERROR" are kept for manual review.
                     if (file.Name + "\\" != ToSignFolder & file.Name + "\\" != BackupFolder & file.Name + "\\" != SignedFolder & !file.Name.Contains("ERROR"))
@@ -753,7 +745,6 @@ namespace zenlaTro
                 DirectoryInfo[] filesDelete = dirInfoDelete.GetDirectories("*.*");
                 foreach (DirectoryInfo file in filesDelete)
                 {
-                    string name = file.FullName;
                     if (file.Name + "\\" == ToSignFolder | file.Name + "\\" == SignedFolder | file.Name + "\\" == BackupFolder)
                     {
                         DirectoryInfo fileCompany = new DirectoryInfo(acpLocalShareFolder + file.Name + "\\");
@@ -1141,15 +1132,11 @@ namespace zenlaTro
                 try
                 {
                     string strFilename = fileN.Name;
-                    int numL = fileN.Name.Length;
                     string namefile = fileN.Name;
                     string strNewFile;
-                    string emailCompany = "";
-
-                    emailCompany = fileN.Name;
                     string newFilePath = strSigned_Directory;
                     strFilename = strToSign_Directory + "\\" + strFilename;
-                    strNewFile = newFilePath + "\\" + emailCompany;
+                    strNewFile = newFilePath + "\\" + namefile;
                     int LogoAndFirst = 0;
                     // In MED mode the sidecar TXT is '#'-separated. Field 0 is the company code
                     // used for e-mails, and field 3 is the value passed to SignHashed as
@@ -1245,7 +1232,7 @@ namespace zenlaTro
                         string msg = "Empresa: <b>" + compName + "</b>, se le informa que tiene nuevas proformas firmadas. Puede acceder desde web con su usuario y contraseña";
 
                         cmSendMail SM = new cmSendMail();
-                        string Emails = compMail.ToString().Trim();
+                        string Emails = compMail.Trim();
                         string SmtpUser, SmtpPassword, SmtpServer, FromAddress;
                         SmtpUser = ""; SmtpPassword = ""; SmtpServer = ""; FromAddress = "";
                         int PORT = 0;

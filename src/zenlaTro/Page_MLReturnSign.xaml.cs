@@ -151,8 +151,7 @@ namespace zenlaTro
             try
             {
                 dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-                DataTable dtPdfType = new DataTable();
-                dtPdfType = dsDB.Tables[0];
+                DataTable dtPdfType = dsDB.Tables[0];
                 if (dtPdfType.Rows.Count > 0)
                 {
                     ProcessPdfType = dtPdfType.Rows[0]["Texto"].ToString();
@@ -255,8 +254,7 @@ namespace zenlaTro
                 }
                 catch (Exception Err)
                 {
-                    string Err_mns = Err.Message;
-                    System.Windows.MessageBox.Show("ERROR F22ML. " + Err_mns);
+                    System.Windows.MessageBox.Show("ERROR F22ML. " + Err.Message);
                 }
 
             }
